@@ -10,8 +10,8 @@ namespace DorlaRex.Tests
 {
     public class GameUpdaterTests
     {
-        private static readonly byte[] Ini = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("[Engine]\nSpeed=1\n", 300)));
-        private static readonly byte[] Map = Encoding.ASCII.GetBytes("map 17_22");
+        internal static readonly byte[] Ini = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("[Engine]\nSpeed=1\n", 300)));
+        internal static readonly byte[] Map = Encoding.ASCII.GetBytes("map 17_22");
         private static readonly byte[] Music = Encoding.ASCII.GetBytes("theme music");
 
         private sealed class Reports : IProgress<ProgressInfo>
@@ -137,6 +137,7 @@ namespace DorlaRex.Tests
                     Assert.Contains("music/theme.ogg", mirror.Log);
                     ProgressInfo done = reports.All.Single(x => x.CompletedFiles == 3);
                     Assert.Equal(TestServer.Gzip(Ini).Length + Map.Length + Music.Length, done.CompletedBytes);
+                    Assert.True(done.BytesPerSecond > 0);
                     Assert.Empty(Scan(updater, manifest, false));
                 }
             }

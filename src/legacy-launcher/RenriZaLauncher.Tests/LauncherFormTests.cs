@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -16,8 +15,8 @@ namespace DorlaRex.Tests
 {
     public class LauncherFormTests
     {
-        private static readonly byte[] Ini = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("[Engine]\nSpeed=1\n", 300)));
-        private static readonly byte[] Map = Encoding.ASCII.GetBytes("map 17_22");
+        private static readonly byte[] Ini = GameUpdaterTests.Ini;
+        private static readonly byte[] Map = GameUpdaterTests.Map;
 
         private static string[] Texts(Control panel)
         {
@@ -47,7 +46,7 @@ namespace DorlaRex.Tests
                 Assert.Equal("Launcher ready · use FULL CHECK if you need to verify the client.", Status(form));
                 Assert.True(form.Visible);
                 Assert.Equal("NOT CONFIGURED", Field<ServerStatusCard>(form, "_loginCard").Text);
-                Assert.Equal("Launcher v1.2.0", Find<Label>(form, "Launcher v1.2.0").Text);
+                Assert.NotNull(Find<Label>(form, "Launcher v1.2.0"));
             }
         }
 

@@ -55,9 +55,8 @@ namespace DorlaRex
         public async Task<PatchManifest> LoadManifestAsync(CancellationToken token)
         {
             Exception lastError = null;
-            foreach (string rawSource in _config.ManifestUrls.Where(x => !string.IsNullOrWhiteSpace(x)))
+            foreach (string source in _config.ManifestUrls.Where(x => !string.IsNullOrWhiteSpace(x)))
             {
-                string source = rawSource;
                 try
                 {
                     string json;
@@ -551,7 +550,7 @@ namespace DorlaRex
                 CompletedFiles = completedFiles,
                 TotalFiles = totalFiles,
                 BytesPerSecond = bytesPerSecond,
-                SecondsRemaining = bytesPerSecond > 1024.0 ? (double)remaining / bytesPerSecond : -1.0
+                SecondsRemaining = bytesPerSecond > 1024.0 ? remaining / bytesPerSecond : -1.0
             });
         }
 

@@ -189,8 +189,8 @@ namespace DorlaRex
                         }
                     }
 
-                    long normalisation = Math.Max(0L, file.Size - hashedBytes);
-                    if (normalisation > 0L) Interlocked.Add(ref completedBytes, normalisation);
+                    long unhashedBytes = Math.Max(0L, file.Size - hashedBytes);
+                    if (unhashedBytes > 0L) Interlocked.Add(ref completedBytes, unhashedBytes);
 
                     if (upToDate)
                     {
@@ -270,8 +270,8 @@ namespace DorlaRex
                         ? "file"
                         : file.Sha256.Substring(0, Math.Min(12, file.Sha256.Length)).ToLowerInvariant();
                     string temp = pendingFile.Destination + "." + uniqueSuffix + ".launcher-download";
-                    string deltaTemp = pendingFile.Destination + ".launcher-download";
-                    if (File.Exists(deltaTemp)) File.Delete(deltaTemp);
+                    string staleTemp = pendingFile.Destination + ".launcher-download";
+                    if (File.Exists(staleTemp)) File.Delete(staleTemp);
 
                     Action<long> onBytes = read =>
                     {
@@ -294,7 +294,7 @@ namespace DorlaRex
                             Volatile.Read(ref completedFiles), pending.Count, speed.BytesPerSecond);
                     };
 
-                    bool downloadedDelta = false;
+                    bool downloadedGzip = false;
                     if (file.HasGzip)
                     {
                         string gzTemp = temp + ".gz";
@@ -308,7 +308,7 @@ namespace DorlaRex
                             string actual = await HashFileAsync(temp, token).ConfigureAwait(false);
                             if (!string.Equals(actual, file.Sha256, StringComparison.OrdinalIgnoreCase))
                                 throw new InvalidDataException("Integrity check failed for " + file.Path);
-                            downloadedDelta = true;
+                            downloadedGzip = true;
                             TryDelete(gzTemp);
                         }
                         catch (Exception)
@@ -321,7 +321,7 @@ namespace DorlaRex
                         }
                     }
 
-                    if (!downloadedDelta)
+                    if (!downloadedGzip)
                     {
                         await DownloadVerifiedAsync(ResolveFileSources(manifest, file), file.Path,
                             file.Size, file.Sha256, temp, onBytes, onNotice, token).ConfigureAwait(false);
@@ -388,7 +388,7 @@ namespace DorlaRex
             Action<string> onNotice, CancellationToken token)
         {
             long counted = 0L;
-            Action<int> copy = read =>
+            Action<int> onRead = read =>
             {
                 counted += read;
                 onBytes(read);
@@ -421,7 +421,7 @@ namespace DorlaRex
                     }
                     if (expectedSize <= 0L || existing < expectedSize)
                     {
-                        await DownloadSourceAsync(source, temp, existing, copy, restart, token)
+                        await DownloadSourceAsync(source, temp, existing, onRead, restart, token)
                             .ConfigureAwait(false);
                     }
 

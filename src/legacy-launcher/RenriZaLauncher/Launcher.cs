@@ -116,9 +116,9 @@ namespace DorlaRex
             var serverPanel = new Panel { BackColor = Color.FromArgb(150, 16, 19, 23), Location = new Point(52, 181), Size = new Size(664, 316) };
             Controls.Add(serverPanel);
             var worldLabel = NewLabel("WORLD", 9, FontStyle.Bold, Color.FromArgb(140, 148, 157)); worldLabel.SetBounds(40, 16, 200, 20); serverPanel.Controls.Add(worldLabel);
-            var loginName = NewLabel("CLASSIC SERVER", 19, FontStyle.Bold, Color.White); loginName.SetBounds(38, 36, 300, 36); serverPanel.Controls.Add(loginName);
+            var worldName = NewLabel("CLASSIC SERVER", 19, FontStyle.Bold, Color.White); worldName.SetBounds(38, 36, 300, 36); serverPanel.Controls.Add(worldName);
             var chronicleLabel = NewLabel("CHRONICLE", 9, FontStyle.Bold, Color.FromArgb(140, 148, 157)); chronicleLabel.SetBounds(356, 16, 200, 20); serverPanel.Controls.Add(chronicleLabel);
-            Label runtimeLabel = NewLabel("CLASSIC 2.9", 15, FontStyle.Bold, Color.FromArgb(229, 198, 132)); runtimeLabel.SetBounds(354, 38, 280, 34); serverPanel.Controls.Add(runtimeLabel);
+            Label chronicleName = NewLabel("CLASSIC 2.9", 15, FontStyle.Bold, Color.FromArgb(229, 198, 132)); chronicleName.SetBounds(354, 38, 280, 34); serverPanel.Controls.Add(chronicleName);
 
             _loginCard = new ServerStatusCard("LOGIN SERVER"); _loginCard.SetBounds(24, 86, 300, 68); serverPanel.Controls.Add(_loginCard);
             _gameCard = new ServerStatusCard("GAME SERVER"); _gameCard.SetBounds(340, 86, 300, 68); serverPanel.Controls.Add(_gameCard);
@@ -494,7 +494,7 @@ namespace DorlaRex
                     }
                 }
             }
-            if (inaccessible && IsOurExecutableInUse())
+            if (inaccessible && IsGameExecutableInUse())
             {
                 _blockingClient = GetGameExecutablePath() + " (in use)";
                 return true;
@@ -523,7 +523,7 @@ namespace DorlaRex
             catch { return null; }
         }
 
-        private bool IsOurExecutableInUse()
+        private bool IsGameExecutableInUse()
         {
             string path = GetGameExecutablePath();
             if (!File.Exists(path)) { return false; }

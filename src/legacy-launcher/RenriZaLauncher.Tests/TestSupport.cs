@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -144,8 +145,36 @@ namespace DorlaRex.Tests
             return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
+        /// <summary>
+        /// The message loop's queue for awaits and progress reports, run on this thread in the order they were
+        /// posted, as Application.Run does. Mono's DoEvents can run WindowsFormsSynchronizationContext posts out of
+        /// order, and xunit's own context hands them to the thread pool.
+        /// </summary>
+        private sealed class PostedQueue : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> _posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+
+            public override void Post(SendOrPostCallback callback, object state) { _posted.Enqueue(Tuple.Create(callback, state)); }
+
+            public bool RunOne()
+            {
+                Tuple<SendOrPostCallback, object> item;
+                if (!_posted.TryDequeue(out item)) return false;
+                item.Item1(item.Item2);
+                return true;
+            }
+        }
+
+        private static readonly PostedQueue Posted = new PostedQueue();
+
+        private static void UseMessageQueue()
+        {
+            SynchronizationContext.SetSynchronizationContext(Posted);
+        }
+
         public static object Call(object target, string name, params object[] args)
         {
+            UseMessageQueue();
             return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(target, args);
         }
 
@@ -156,12 +185,17 @@ namespace DorlaRex.Tests
             task.GetAwaiter().GetResult();
         }
 
+        /// <summary>
+        /// Runs the message loop until the condition holds, checking it after each posted callback: when an update
+        /// ends without yielding, a progress report it queued earlier is still waiting and would overwrite its result.
+        /// </summary>
         public static void Until(Func<bool> condition, int seconds = 30)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
+                if (Posted.RunOne()) continue;
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
@@ -169,6 +203,7 @@ namespace DorlaRex.Tests
 
         public static void Click(Control control)
         {
+            UseMessageQueue();
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
         }
 
